@@ -18,7 +18,6 @@ using Nuke.Common.Tools.MSBuild;
 using Nuke.Common.Tooling;
 using Nuke.Common.Utilities;
 using Nuke.Common.Utilities.Collections;
-using Nuke.Common.Tools.TeamCity;
 using Serilog;
 using static Nuke.Common.IO.FileSystemTasks;
 using static Nuke.Common.Tools.Git.GitTasks;
@@ -125,7 +124,7 @@ internal class Build : NukeBuild
         .DependsOn(LogNukeVersion,
             ParseBuildSettings)
         .Before(Compile)
-        .After(ParseBuildSettings)
+        .After(ParseBuildSettings, Restore)
         .Executes(() =>
         {
             using (var repo = new Repository(Solution.Directory))
@@ -174,7 +173,7 @@ internal class Build : NukeBuild
                 .SetTargets("Rebuild")
                 .SetOutDir(OutputDirectory / "bin")
                 .SetRestore(false)
-                .SetMSBuildPlatform(MSBuildPlatform.x86)
+                .SetMSBuildPlatform(IsWin ? MSBuildPlatform.x86 : null)
                 .SetConfiguration(Configuration)
                 .SetVerbosity(MSBuildVerbosity.Minimal)
                 .SetMaxCpuCount(Environment.ProcessorCount)
@@ -284,7 +283,7 @@ internal class Build : NukeBuild
         {
             using var repo = new Repository(Solution.Directory);
             var state = RepositoryInformation.GetRepositoryInformationForPath(Solution.Directory);
-            _ = state.HasUncommittedChanges;
+            var _ = state.HasUncommittedChanges;
         });
 
     Target CreateTag => _ => _
