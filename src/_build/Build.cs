@@ -73,7 +73,7 @@ internal class Build : NukeBuild
         .Requires(() => Regex.Match(GitRepository.Branch, "^[Mm]aster|^[Mm]ain").Success ||
                         Regex.Match(GitRepository.Branch, "^[Dd]ev(elop)?(ment)?[-/#]?").Success ||
                         Regex.Match(GitRepository.Branch, "^[Ff]eat(ure)?[-/#]?").Success ||
-                        Regex.Match(GitRepository.Branch, "^([Bb]ug)?([Ff]ix)&[-/#]?|^([Hh]hot)?([Ff]ix)&[-/#]?||^[Bb]ug&[-/#]?").Success)
+                        Regex.Match(GitRepository.Branch, "^([Bb]ug)?([Ff]ix)[-/#]?|^([Hh]ot)?([Ff]ix)[-/#]?|^[Bb]ug[-/#]?").Success)
         .Executes(() =>
         {
             Log.Information($"Check Git Branch Name [{GitRepository.Branch}]: Success");

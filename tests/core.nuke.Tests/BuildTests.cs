@@ -80,4 +80,54 @@ public class BuildTests : IDisposable
         Assert.Contains($"AssemblyFileVersion(\"{GitVersionField(log, "AssemblySemFileVer")}\")", assemblyInfo);
         Assert.Contains($"AssemblyInformationalVersion(\"{GitVersionField(log, "InformationalVersion")}\")", assemblyInfo);
     }
+
+    [Fact]
+    public void PushPublishesThePackageAndTagsTheHeadOnOrigin()
+    {
+        Sample($"{{\"Type\": \"NuGet\", \"Url\": \"{dir}/feed\", \"ApiKey\": \"key\"}}");
+        Directory.CreateDirectory(Path.Combine(dir, "feed"));
+
+        var (exitCode, log) = Build("Push");
+
+        Assert.True(exitCode == 0, log);
+        var version = GitVersionField(log, "NuGetVersionV2");
+        Assert.True(File.Exists(Path.Combine(dir, $"feed/Sample.{version}.nupkg")), log);
+        var head = Git("rev-parse HEAD");
+        Assert.Equal(head, Git($"rev-parse {version}^{{commit}}", Origin));
+        Assert.Equal(head, Git("rev-parse main", Origin));
+    }
+
+    [Fact]
+    public void CheckGitBranchRefusesUnknownBranchNames()
+    {
+        Sample("{\"Type\": \"NuGet\"}", "experiment");
+        Assert.NotEqual(0, Build("CheckGitBranch").ExitCode);
+
+        Git("checkout -q -b feature/x");
+        Assert.Equal(0, Build("CheckGitBranch").ExitCode);
+    }
+
+    [Fact]
+    public void VersionFallsBackToHttpsWhenTheSshOriginCannotBeFetched()
+    {
+        Sample("{\"Type\": \"NuGet\"}");
+        Git("remote set-url origin git@repo.example:group/app.git");
+
+        var (exitCode, log) = Build("Version");
+
+        Assert.True(exitCode == 0, log);
+        Assert.Equal("https://repo.example/group/app.git", Git("remote get-url origin"));
+    }
+
+    [Fact]
+    public void RestoreRefusesADirtyMainAndPushRefusesDebug()
+    {
+        Sample("{\"Type\": \"NuGet\"}");
+        Write("dirty.txt", "");
+        Assert.Contains("The Repository is not Clean", Build("Restore").Log);
+
+        var (exitCode, log) = Build("Push --configuration Debug");
+        Assert.NotEqual(0, exitCode);
+        Assert.Contains("Configuration.Equals(Configuration.Release)", log);
+    }
 }
