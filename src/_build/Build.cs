@@ -57,7 +57,7 @@ internal class Build : NukeBuild
     [PathVariable("TortoiseGitProc")]
     readonly Tool TortoiseGit;
 
-    [LocalPath(@"C:\Program Files (x86)\NSIS\makensis.exe")]
+    [LocalPath(@"C:\Program Files (x86)\NSIS\makensis.exe", "/usr/bin/makensis")]
     readonly Tool NSIS;
 
     [PathVariable("docker")]
@@ -225,7 +225,7 @@ internal class Build : NukeBuild
             packageFile = Path.Combine(InstallerPackageDirectory,
                 buildSettings.Solution.ToLower() + "_" + versionInfo.PackageVersion + ".exe");
             NSIS.Invoke(
-                $"/DOUTFILE=\"{packageFile}\" /DVERSION={versionInfo.PackageVersion} {nsiPath}");
+                $"-DOUTFILE=\"{packageFile}\" -DVERSION={versionInfo.PackageVersion} {nsiPath}");
 
             string manifestJsonFile = packageFile.Replace(".exe", ".json");
             var packageManifest = new PackageManifest
