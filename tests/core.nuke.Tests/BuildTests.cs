@@ -153,4 +153,17 @@ public class BuildTests : IDisposable
         Assert.Equal(bytes, File.ReadAllBytes(dir + "/store/sample.update/" + exe));
         AssertFile(dir + "/store/sample.update/" + Path.ChangeExtension(exe, ".json"));
     }
+
+    [Fact]
+    public void PushBuildsAndPushesTheDockerImage()
+    {
+        Write("Dockerfile", "FROM scratch\n");
+        Sample("{\"Type\": \"Docker\", \"ImageName\": \"group/sample\", \"DockerFile\": \"Dockerfile\"}");
+
+        var (exitCode, log) = Build("Push");
+
+        Assert.True(exitCode == 0, log);
+        AssertFile(dir + "/registry/group/sample/" + GitVersionField(log, "AssemblySemVer"));
+        AssertFile(dir + "/registry/group/sample/latest");
+    }
 }
