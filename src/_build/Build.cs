@@ -315,7 +315,7 @@ internal class Build : NukeBuild
         .Executes(() => { });
 
     Target BuildAndPushDockerImage => _ => _
-        .After(ParseBuildSettings, Version)
+        .DependsOn(ParseBuildSettings, Version)
         .OnlyWhenDynamic(() => buildSettings.Target.Type == TargetTypes.Docker)
         .Executes(() =>
         {

@@ -165,5 +165,9 @@ public class BuildTests : IDisposable
         Assert.True(exitCode == 0, log);
         AssertFile(dir + "/registry/group/sample/" + GitVersionField(log, "AssemblySemVer"));
         AssertFile(dir + "/registry/group/sample/latest");
+
+        Directory.Delete(dir + "/registry", true);
+        Assert.Equal(0, Build("BuildAndPushDockerImage").ExitCode);
+        AssertFile(dir + "/registry/group/sample/latest");
     }
 }
