@@ -106,7 +106,7 @@ internal class Build : NukeBuild
                 Assert.True(GitHasCleanWorkingCopy(), "The Repository is not Clean");
             }
 
-            MSBuild(x => x.SetTargetPath((string)Solution)
+            MSBuild(x => x.SetTargetPath(Solution)
                 .SetTargets("Restore"));
         });
 
@@ -169,7 +169,7 @@ internal class Build : NukeBuild
         .Before(PackNuGet)
         .Executes(() =>
         {
-            MSBuild(x => x.SetTargetPath((string)Solution)
+            MSBuild(x => x.SetTargetPath(Solution)
                 .SetTargets("Rebuild")
                 .SetOutDir(OutputDirectory / "bin")
                 .SetRestore(false)
