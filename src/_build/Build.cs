@@ -116,8 +116,7 @@ internal class Build : NukeBuild
         .Requires(() => File.Exists(PathBuildSettings.ToString()))
         .Executes(() =>
         {
-            var buildsettingstext = File.ReadAllText(PathBuildSettings.ToString());
-            buildSettings = BuildSettings.FromJson(buildsettingstext);
+            buildSettings = BuildSettings.FromJson(File.ReadAllText(PathBuildSettings.ToString()));
         });
 
     Target Version => _ => _
@@ -135,11 +134,10 @@ internal class Build : NukeBuild
                 }
                 catch (LibGit2SharpException)
                 {
-                    var _repoUrl = repo.Network.Remotes["origin"].Url;
-                    if (_repoUrl != null)
+                    var repoUrl = repo.Network.Remotes["origin"].Url;
+                    if (repoUrl != null)
                     {
-                        var repoUrl = _repoUrl.Replace("git@repo.example:", "https://repo.example/");
-                        repo.UpdateRemoteUrl(repoUrl);
+                        repo.UpdateRemoteUrl(repoUrl.Replace("git@repo.example:", "https://repo.example/"));
                     }
                 }
             }
@@ -256,13 +254,13 @@ internal class Build : NukeBuild
         .OnlyWhenDynamic(() => buildSettings.Target.Type == TargetTypes.NuGet)
         .Executes(() =>
         {
-            var NuGetProperties = buildSettings.Target as NuGetProperties;
+            var nuGetProperties = buildSettings.Target as NuGetProperties;
 
             NugetDirectory.GlobFiles("*.nupkg")
                 .ForEach(x => DotNetTasks.DotNetNuGetPush(_ =>
                     _.SetTargetPath(x)
-                        .SetSource(NuGetProperties.Url)
-                        .SetApiKey(NuGetProperties.ApiKey)
+                        .SetSource(nuGetProperties.Url)
+                        .SetApiKey(nuGetProperties.ApiKey)
                 ));
         });
 
